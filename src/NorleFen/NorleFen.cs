@@ -19,7 +19,7 @@ namespace NorleFen {
 
             switch (ext) {
                 case "":
-                    if (!File.Exists(filename + @"\car.ini")) {
+                    if (!File.Exists(Path.Combine(filename, "car.ini"))) {
                         MessageBox.Show("This folder is not valid AssettoCorsa database files.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         return;
                     }
@@ -27,10 +27,10 @@ namespace NorleFen {
                     Acd file = Acd.FromDirectory(filename);
 
                     bool unpacked = args.Length == 2 && (args[1] == "--dp");
-                    file.Save(path + "\\" + dbName + ".acd", unpacked);
+                    file.Save(Path.Combine(path, dbName + ".acd"), unpacked);
                     break;
                 case ".acd":
-                    Acd.FromFile(filename).ExportDirectory(path + "\\data");
+                    Acd.FromFile(filename).ExportDirectory(Path.Combine(path, "data"));
                     break;
                 case ".kn5":
                     var protect = args.Length == 2 && (args[1] == "--protect");
@@ -39,30 +39,30 @@ namespace NorleFen {
                         return;
                     }
 
-                    path += "\\fbx";
+                    path = Path.Combine(path, "fbx");
 
                     try
                     {
                         var model = AcTools.Kn5File.Kn5.FromFile(filename);
 
                         Console.WriteLine("Exporting textures...");
-                        Directory.CreateDirectory(path + "\\texture");
-                        model.ExportTextures(path + "\\texture");
+                        Directory.CreateDirectory(Path.Combine(path, "texture"));
+                        model.ExportTextures(Path.Combine(path, "texture"));
 
                         Console.WriteLine("Exporting FBX...");
-                        model.ExportFbxWithIni(path + "\\" + name + ".fbx");
+                        model.ExportFbxWithIni(Path.Combine(path, name + ".fbx"));
                     }
                     catch
                     {
                         Console.WriteLine("Failed to read, retry in legacy mode...");
                         var model = Kn5.FromFile(filename, true);
-                        model.ExportTextures(path + "\\texture");
+                        model.ExportTextures(Path.Combine(path, "texture"));
                         model.ExportFBX(path);
                     }
                     
                     break;
                 case ".bank":
-                    Bank.FromFile(filename).ExportDirectory(path + "\\src", true);
+                    Bank.FromFile(filename).ExportDirectory(Path.Combine(path, "src"), true);
                     break;
             }
         }

@@ -14,7 +14,7 @@ namespace NorleFen.kn5 {
 		public Kn5Locker(string filename) {
 			Console.WriteLine("Re-Building {0}", filename);
 			model = new model();
-			model.path = Path.GetDirectoryName(filename) + "\\";
+			model.path = Path.GetDirectoryName(Path.GetFullPath(filename)) + Path.DirectorySeparatorChar;
 			model.name = Path.GetFileNameWithoutExtension(filename);
 			tmpName = model.path + model.name + "_tmp";
 			if (File.Exists(tmpName)) File.Delete(tmpName);
@@ -176,7 +176,10 @@ namespace NorleFen.kn5 {
 					tmp = stream.ReadInt32();
 					writer.Write(tmp);
 
-					writer.Write(stream.ReadBytes(17*4*tmp));
+					for (int ii = 0; ii < tmp; ii++) {
+						ReadStr(stream, stream.ReadInt32(), writer, true);
+						writer.Write(stream.ReadBytes(16*4));
+					}
 
 					// vertices
 					tmp = stream.ReadInt32();

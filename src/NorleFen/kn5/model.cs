@@ -1,6 +1,12 @@
 using System.Collections.Generic;
 
 namespace NorleFen.kn5 {
+    public enum nodeClass {
+		Base = 1,
+		Mesh = 2,
+		SkinnedMesh = 3
+	}
+
     public class model {
 		public string path;
 		public string name;
