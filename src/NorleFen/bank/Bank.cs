@@ -96,8 +96,8 @@ namespace NorleFen.bank {
                 return;
             }
             Directory.CreateDirectory(directory);
+            var ext = mode == 2 ? ".wav" : mode == 11 ? ".mp3" : ".fsb";
             foreach (var sample in samples) {
-                var ext = mode == 2 ? ".wav" : mode == 11 ? ".mp3" : ".fsb";
                 var target = Path.Combine(directory, sample.name + ext);
                 if (!overwrite && File.Exists(target)) continue;
                 Console.WriteLine("Exporting {0}", sample.name + ext);

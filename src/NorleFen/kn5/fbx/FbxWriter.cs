@@ -93,27 +93,9 @@ namespace NorleFen.kn5.fbx {
             Node("Geometry", new object[] { id, node.name + "\0\x01Geometry", "Mesh" }, () => {
                 Node("Vertices", node.vertices.SelectMany(v => v.position.Select(x => (double)x)).ToArray());
                 Node("PolygonVertexIndex", indices);
-                Node("LayerElementNormal", new object[] { 0 }, () => {
-                    Node("Version", 101);
-                    Node("Name", "");
-                    Node("MappingInformationType", "ByVertice");
-                    Node("ReferenceInformationType", "Direct");
-                    Node("Normals", node.vertices.SelectMany(v => v.normal.Select(x => (double)x)).ToArray());
-                });
-                Node("LayerElementUV", new object[] { 0 }, () => {
-                    Node("Version", 101);
-                    Node("Name", "");
-                    Node("MappingInformationType", "ByVertice");
-                    Node("ReferenceInformationType", "Direct");
-                    Node("UV", node.vertices.SelectMany(v => new[] { (double)v.uv[0], 1 - (double)v.uv[1] }).ToArray());
-                });
-                Node("LayerElementMaterial", new object[] { 0 }, () => {
-                    Node("Version", 101);
-                    Node("Name", "");
-                    Node("MappingInformationType", "AllSame");
-                    Node("ReferenceInformationType", "IndexToDirect");
-                    Node("Materials", new[] { 0 });
-                });
+                LayerElement("LayerElementNormal", "ByVertice", "Direct", "Normals", node.vertices.SelectMany(v => v.normal.Select(x => (double)x)).ToArray());
+                LayerElement("LayerElementUV", "ByVertice", "Direct", "UV", node.vertices.SelectMany(v => new[] { (double)v.uv[0], 1 - (double)v.uv[1] }).ToArray());
+                LayerElement("LayerElementMaterial", "AllSame", "IndexToDirect", "Materials", new[] { 0 });
                 Node("Layer", new object[] { 0 }, () => {
                     Node("Version", 100);
                     foreach (var type in new[] { "LayerElementNormal", "LayerElementUV", "LayerElementMaterial" }) {
@@ -123,6 +105,16 @@ namespace NorleFen.kn5.fbx {
                         });
                     }
                 });
+            });
+        }
+
+        void LayerElement(string name, string mapping, string reference, string dataName, object data) {
+            Node(name, new object[] { 0 }, () => {
+                Node("Version", 101);
+                Node("Name", "");
+                Node("MappingInformationType", mapping);
+                Node("ReferenceInformationType", reference);
+                Node(dataName, data);
             });
         }
 
