@@ -35,7 +35,7 @@ namespace NorleFen.Tests {
                     foreach (ushort i in new[] { 0, 1, 2 }) w.Write(i);
                     w.Write(skinned ? 1 : 0);
                     w.Write(0);
-                    floats(new float[] { 0, 500 });
+                    floats(new float[] { 0, 500.5f });
                 };
 
                 w.Write(Encoding.ASCII.GetBytes("sc6969"));
@@ -55,7 +55,7 @@ namespace NorleFen.Tests {
                     w.Write(0);
                     w.Write(1);
                     str("ksDiffuse");
-                    floats(new float[10]);
+                    floats(new float[] { 0.5f, 0.25f, 1.5f, 0, 0, 0, 0, 0, 0, 0 });
                     w.Write(1);
                     str("txDiffuse");
                     w.Write(0);
@@ -83,6 +83,8 @@ namespace NorleFen.Tests {
             var ini = File.ReadAllText(Path.Combine(dir, "fbx", "mycar.fbx.ini"));
             Assert.Contains("[MATERIAL_LIST]\nCOUNT=2\n", ini);
             Assert.Contains("[MATERIAL_1]\nNAME=glass\n", ini);
+            Assert.Contains("VAR_0_FLOAT1=0.5\nVAR_0_FLOAT2=0.25,1.5\n", ini);
+            Assert.Contains("LOD_OUT=500.5\n", ini);
             Assert.Contains("[model_FBX: mycar.fbx_body_hull_hull]\n", ini);
             Assert.Contains("[model_FBX: mycar.fbx_driver]\n", ini);
         }

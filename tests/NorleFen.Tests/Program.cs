@@ -11,7 +11,7 @@ namespace NorleFen.Tests {
             return dir;
         }
 
-        // Runs NorleFen.exe as users do, in dir, with stdin closed; returns what it printed.
+        // Runs NorleFen.exe as users do, in dir, with stdin closed, under a locale that writes decimal commas; returns what it printed.
         public static string Run(string dir, string args) {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorleFen.exe");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) {
@@ -20,6 +20,7 @@ namespace NorleFen.Tests {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
+            info.EnvironmentVariables["LC_ALL"] = "de_DE.UTF-8";
             using (var process = Process.Start(info)) {
                 process.StandardInput.Close();
                 var output = process.StandardOutput.ReadToEnd();

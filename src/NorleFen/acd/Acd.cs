@@ -57,7 +57,7 @@ namespace NorleFen.acd {
             Directory.CreateDirectory(directory);
             foreach (var entry in entries) {
                 Console.WriteLine("Exporting {0}", entry.Key);
-                File.WriteAllBytes(Path.Combine(directory, entry.Key), entry.Value);
+                File.WriteAllBytes(Path.Combine(directory, Path.GetFileName(entry.Key)), entry.Value);
             }
         }
 

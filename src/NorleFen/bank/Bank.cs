@@ -98,7 +98,7 @@ namespace NorleFen.bank {
             Directory.CreateDirectory(directory);
             var ext = mode == 2 ? ".wav" : mode == 11 ? ".mp3" : ".fsb";
             foreach (var sample in samples) {
-                var target = Path.Combine(directory, sample.name + ext);
+                var target = Path.Combine(directory, Path.GetFileName(sample.name) + ext);
                 if (!overwrite && File.Exists(target)) continue;
                 Console.WriteLine("Exporting {0}", sample.name + ext);
                 using (var writer = new BinaryWriter(File.Create(target))) {

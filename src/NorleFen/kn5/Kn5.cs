@@ -19,7 +19,7 @@ namespace NorleFen.kn5 {
 			Directory.CreateDirectory(dir);
 
 			foreach (var texture in model.textures) {
-				var target = Path.Combine(dir, texture.filename);
+				var target = Path.Combine(dir, Path.GetFileName(texture.filename));
 				if (texture.cachePath != null) {
 					File.Copy(texture.cachePath, target, true);
 				} else {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace NorleFen.kn5.fbx {
@@ -53,10 +54,10 @@ namespace NorleFen.kn5.fbx {
 				Material.properties.Add(new IniEntry.property() { Name = "VARCOUNT", Value = mat.properties.Count.ToString() });
 				foreach (var prop in mat.properties) {
 					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_NAME", Value = prop.name });
-					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT1", Value = prop.valueA.ToString() });
-					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT2", Value = prop.valueB[0] + "," + prop.valueB[1] });
-					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT3", Value = prop.valueC[0] + "," + prop.valueC[1] + "," + prop.valueC[2] });
-					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT4", Value = prop.valueD[0] + "," + prop.valueD[1] + "," + prop.valueD[2] + "," + prop.valueD[3] });
+					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT1", Value = prop.valueA.ToString(CultureInfo.InvariantCulture) });
+					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT2", Value = string.Format(CultureInfo.InvariantCulture, "{0},{1}", prop.valueB[0], prop.valueB[1]) });
+					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT3", Value = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", prop.valueC[0], prop.valueC[1], prop.valueC[2]) });
+					Material.properties.Add(new IniEntry.property() { Name = "VAR_" + mat.properties.IndexOf(prop) + "_FLOAT4", Value = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", prop.valueD[0], prop.valueD[1], prop.valueD[2], prop.valueD[3]) });
 				}
 
 				Material.properties.Add(new IniEntry.property() { Name = "RESCOUNT", Value = mat.textures.Count.ToString() });
@@ -97,8 +98,8 @@ namespace NorleFen.kn5.fbx {
 					entry.properties.Add(new IniEntry.property() { Name = "VISIBLE", Value = (model_node.visible ? 1 : 0).ToString() });
 					entry.properties.Add(new IniEntry.property() { Name = "TRANSPARENT", Value = (model_node.transparent ? 1 : 0).ToString() });
 					entry.properties.Add(new IniEntry.property() { Name = "CAST_SHADOWS", Value = (model_node.castShadows ? 1 : 0).ToString() });
-					entry.properties.Add(new IniEntry.property() { Name = "LOD_IN", Value = model_node.lodIn.ToString() });
-					entry.properties.Add(new IniEntry.property() { Name = "LOD_OUT", Value = model_node.lodOut.ToString() });
+					entry.properties.Add(new IniEntry.property() { Name = "LOD_IN", Value = model_node.lodIn.ToString(CultureInfo.InvariantCulture) });
+					entry.properties.Add(new IniEntry.property() { Name = "LOD_OUT", Value = model_node.lodOut.ToString(CultureInfo.InvariantCulture) });
 					entry.properties.Add(new IniEntry.property() { Name = "RENDERABLE", Value = (model_node.renderable ? 1 : 0).ToString() });
 				}
 
