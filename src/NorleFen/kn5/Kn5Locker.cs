@@ -18,8 +18,8 @@ namespace NorleFen.kn5 {
 			model.name = Path.GetFileNameWithoutExtension(filename);
 			tmpName = model.path + model.name + "_tmp";
 			if (File.Exists(tmpName)) File.Delete(tmpName);
-			using (BinaryReader str = stream = new BinaryReader(File.OpenRead(filename))) {
-				using (BinaryWriter wtr = writer = new BinaryWriter(File.Open(tmpName, FileMode.OpenOrCreate, FileAccess.Write))) {
+			using (stream = new BinaryReader(File.OpenRead(filename))) {
+				using (writer = new BinaryWriter(File.Open(tmpName, FileMode.OpenOrCreate, FileAccess.Write))) {
 
 					string magic = Encoding.UTF8.GetString(ReadStr(stream, 6, writer));
 					if (magic == "sc6969") {

@@ -23,7 +23,7 @@ namespace NorleFen.kn5 {
 
         public Kn5Reader(string filename, bool readNode) {
 			Console.WriteLine("Analyzing {0}", filename);
-			using (BinaryReader str = stream = new BinaryReader(File.OpenRead(filename))) {
+			using (stream = new BinaryReader(File.OpenRead(filename))) {
 
 				string magic = ReadStr(stream, 6);
 				if (magic == "sc6969") {
@@ -40,7 +40,7 @@ namespace NorleFen.kn5 {
 					for (int i = 0; i < length; i++) {
 						if (stream.ReadUInt32() == 1) {
 							var texture = new texture();
-							texture.filename = ReadStr(stream, (int)stream.ReadUInt32()); ;
+							texture.filename = ReadStr(stream, (int)stream.ReadUInt32());
 							texture.dataSize = stream.ReadInt32();
 							texture.dataOffset = stream.BaseStream.Position;
 							if (texture.dataSize <= InMemoryThreshold) {
