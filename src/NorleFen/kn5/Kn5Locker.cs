@@ -8,7 +8,7 @@ namespace NorleFen.kn5 {
 		public model model;
 		BinaryReader stream;
 		BinaryWriter writer;
-		byte[] APD = new byte[6] { 0xE5, 0x8D, 0x8D, 0x0, 0x0, 0x0 };
+		byte[] protectionMark = new byte[6] { 0xE5, 0x8D, 0x8D, 0x0, 0x0, 0x0 };
 		string tmpName;
 
 		public Kn5Locker(string filename) {
@@ -80,8 +80,8 @@ namespace NorleFen.kn5 {
 			for (int i = 0; i < length; i++) {
 				var material = new material();
 				int nameLength = stream.ReadInt32();
-				byte[] m1 = ReadStr(stream, nameLength);
-				material.name = Encoding.UTF8.GetString(m1);
+				byte[] nameBytes = ReadStr(stream, nameLength);
+				material.name = Encoding.UTF8.GetString(nameBytes);
 				if (material.name.IndexOf("卍") >= 0) {
 					stream.Close();
 					writer.Close();
@@ -92,9 +92,9 @@ namespace NorleFen.kn5 {
 					System.Environment.Exit(0);
 				}
 
-				writer.Write(nameLength+6);
-				m1 = m1.Concat(APD).ToArray();
-				writer.Write(m1);
+				writer.Write(nameLength + protectionMark.Length);
+				nameBytes = nameBytes.Concat(protectionMark).ToArray();
+				writer.Write(nameBytes);
 
 				material.shader = Encoding.UTF8.GetString(ReadStr(stream, stream.ReadInt32(), writer, true));
 				writer.Write(stream.ReadByte());
