@@ -114,21 +114,21 @@ namespace NorleFen.kn5 {
 				matCount = stream.ReadInt32();
 				writer.Write(matCount);
 				for (int ii = 0; ii < matCount; ii++) {
-					var textures = new material.Texture();
+					var texture = new material.Texture();
 
 					var nameSize = stream.ReadInt32();
 					var nameBuff = ReadStr(stream, nameSize);
-					textures.name = Encoding.UTF8.GetString(nameBuff);
+					texture.name = Encoding.UTF8.GetString(nameBuff);
 					writer.Write(nameSize);
 					writer.Write(nameBuff);
 
 
-					textures.slot = stream.ReadInt32();
-					writer.Write(textures.slot);
+					texture.slot = stream.ReadInt32();
+					writer.Write(texture.slot);
 
-					textures.filename = Encoding.UTF8.GetString(ReadStr(stream, stream.ReadInt32(), writer, true));
+					texture.filename = Encoding.UTF8.GetString(ReadStr(stream, stream.ReadInt32(), writer, true));
 
-					material.textures.Add(textures);
+					material.textures.Add(texture);
 				}
 				this.model.materials.Add(material);
 			}

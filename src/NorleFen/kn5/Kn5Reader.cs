@@ -97,12 +97,12 @@ namespace NorleFen.kn5 {
 				}
 				matCount = stream.ReadInt32();
 				for (int ii = 0; ii < matCount; ii++) {
-					var textures = new material.Texture {
+					var texture = new material.Texture {
 						name = ReadStr(stream, stream.ReadInt32()),
 						slot = stream.ReadInt32(),
 						filename = ReadStr(stream, stream.ReadInt32())
 					};
-					material.textures.Add(textures);
+					material.textures.Add(texture);
 				}
 
 				this.model.materials.Add(material);
