@@ -15,7 +15,7 @@ namespace NorleFen.kn5 {
 		}
 
 		public void ExportTextures(string dir) {
-			Console.WriteLine("Exporting textures", this.model.name);
+			Console.WriteLine("Exporting textures");
 			Directory.CreateDirectory(dir);
 
 			foreach (var texture in model.textures) {
@@ -30,13 +30,13 @@ namespace NorleFen.kn5 {
 
 		public void ExportFBX(string dir) {
 			Directory.CreateDirectory(dir);
-			using (var FBXwriter = new FbxWriter(Path.Combine(dir, this.model.name + ".fbx"))) {
-				FBXwriter.Export(this.model);
+			using (var fbxWriter = new FbxWriter(Path.Combine(dir, this.model.name + ".fbx"))) {
+				fbxWriter.Export(this.model);
 			}
 
-			using (var FbxIniWriter = new FbxIniWriter(Path.Combine(dir, this.model.name + ".fbx.ini"))) {
-				FbxIniWriter.Build(this.model);
-				FbxIniWriter.Write();
+			using (var iniWriter = new FbxIniWriter(Path.Combine(dir, this.model.name + ".fbx.ini"))) {
+				iniWriter.Build(this.model);
+				iniWriter.Write();
 			}
 		}
     }
